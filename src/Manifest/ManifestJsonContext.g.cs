@@ -1,0 +1,7 @@
+using System.Text.Json.Serialization;
+using L4D2AntiCheat.Client.Manifest.Models;
+
+namespace L4D2AntiCheat.Client.Manifest;
+
+[JsonSerializable(typeof(List<ManifestEntry>))]
+internal sealed partial class ManifestJsonContext : JsonSerializerContext;
