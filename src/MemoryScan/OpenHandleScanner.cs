@@ -205,9 +205,9 @@ public sealed class OpenHandleScanner : IOpenHandleScanner
             }
         }
 
-        // Any recorded issue, including the debug privilege one, downgrades the result to Partial.
+        // Any recorded issue, including the debug privilege one, downgrades the result to Incomplete.
         return new(
-            issues.Count == 0 ? OpenHandleScanStatus.Completed : OpenHandleScanStatus.Partial,
+            issues.Count == 0 ? OpenHandleScanStatus.Completed : OpenHandleScanStatus.Incomplete,
             findings,
             issues);
     }

@@ -69,7 +69,7 @@ public sealed class BinaryTrustPolicy(
             // The owner's start time is compared so a reused process id never stands in for the
             // process that held the handle; a zero start time is treated as unknown.
             var identity = ProcessImageIdentity.TryRead(finding.OwnerProcessId);
-            if (identity == null || finding.OwnerStartedUtcTicks == 0 || identity.Value.StartedUtcTicks != finding.OwnerStartedUtcTicks)
+            if (identity == null || finding.OwnerStartedUtcTicks == 0 || identity.Value.StartTimeTicks != finding.OwnerStartedUtcTicks)
                 return new(TrustStatus.Unavailable, "Handle owner identity changed");
             var path = identity.Value.Path;
             if (!string.Equals(path, finding.OwnerExecutablePath, StringComparison.OrdinalIgnoreCase))

@@ -16,7 +16,7 @@ internal interface IOpenHandleNativeApi
     int GetProcessId(nint handle, out int error);
     bool IsRunning(nint handle, out int error);
     string GetProcessName(int processId);
-    (string DevicePath, long CreationFileTime) GetProcessIdentity(int processId);
+    (string? Path, long StartTimeTicks) GetProcessIdentity(int processId);
     /// <summary>
     /// Handles from OpenProcess and DuplicateHandle have to be released here.
     /// </summary>
