@@ -39,3 +39,16 @@ internal sealed class TempInstall : IDisposable
 
     public void Dispose() => Directory.Delete(Root, true);
 }
+
+/// <summary>Answers every request through the given function, in place of the service.</summary>
+internal sealed class StubHandler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
+{
+    public static HttpClient Client(Func<HttpRequestMessage, HttpResponseMessage> respond)
+        => new(new StubHandler(respond)) { BaseAddress = new Uri("http://service.test/") };
+
+    public static HttpResponseMessage Json(System.Net.HttpStatusCode status, string json)
+        => new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        => Task.FromResult(respond(request));
+}
