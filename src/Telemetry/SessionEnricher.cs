@@ -14,7 +14,7 @@ public sealed class SessionEnricher : ILogEventEnricher
     /// <summary>
     /// Evaluated once per process, since elevation cannot change while the process runs.
     /// </summary>
-    private static readonly bool IsElevated = DetectElevation();
+    internal static readonly bool IsElevated = DetectElevation();
 
     public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
     {
