@@ -7,6 +7,7 @@ using L4D2AntiCheat.Client.MemoryScan.Enums;
 using L4D2AntiCheat.Client.Telemetry;
 using L4D2AntiCheat.Client.Trust.Contracts;
 using L4D2AntiCheat.Client.Trust.Enums;
+using L4D2AntiCheat.Client.Trust.Results;
 
 namespace L4D2AntiCheat.Client.Integrity;
 
@@ -174,24 +175,13 @@ public sealed class SessionIntegrityMonitor(
             return;
         }
 
-        var outcome = result.Status is OpenHandleScanStatus.Incomplete ? ScanOutcome.Incomplete : ScanOutcome.Clean;
-        foreach (var finding in result.Findings)
+        var outcome = Judge(result.Findings, result.Status is OpenHandleScanStatus.Incomplete, trustPolicy.CheckProcess, (finding, trust) =>
         {
-            var trust = trustPolicy.CheckProcess(finding);
-            if (trust.Status is TrustStatus.Rejected)
-            {
-                TelemetryLog.Tagged("UnauthorizedMemoryHandle").Warning(
-                    "{OwnerProcessName} ({OwnerProcessId}) holds a handle to the game with access {GrantedAccess}: {TrustDetail}",
-                    finding.OwnerProcessName, finding.OwnerProcessId, finding.GrantedAccess, trust.Detail);
-                Invalidate(SessionInvalidationReason.UnauthorizedMemoryHandle, trust.Detail);
-                outcome = ScanOutcome.Rejected;
-            }
-            else if (trust.Status is TrustStatus.Unavailable && outcome is ScanOutcome.Clean)
-            {
-                outcome = ScanOutcome.Incomplete;
-            }
-        }
-
+            TelemetryLog.Tagged("UnauthorizedMemoryHandle").Warning(
+                "{OwnerProcessName} ({OwnerProcessId}) holds a handle to the game with access {GrantedAccess}: {TrustDetail}",
+                finding.OwnerProcessName, finding.OwnerProcessId, finding.GrantedAccess, trust.Detail);
+            Invalidate(SessionInvalidationReason.UnauthorizedMemoryHandle, trust.Detail);
+        });
         Count(outcome, ref _memoryScanIncompleteCycles, ref _memoryIncompleteRun, SessionInvalidationReason.MemoryScanIncomplete);
     }
 
@@ -205,15 +195,29 @@ public sealed class SessionIntegrityMonitor(
             return;
         }
 
-        var outcome = result.Status is ModuleScanStatus.Incomplete ? ScanOutcome.Incomplete : ScanOutcome.Clean;
-        foreach (var module in result.Modules)
-        {
-            var trust = trustPolicy.CheckModule(module.ModulePath, _installRoot);
-            if (trust.Status is TrustStatus.Rejected)
+        var outcome = Judge(result.Modules, result.Status is ModuleScanStatus.Incomplete,
+            module => trustPolicy.CheckModule(module.ModulePath, _installRoot), (module, trust) =>
             {
                 TelemetryLog.Tagged("UnexpectedModule").Warning("Unexpected module {ModulePath} loaded: {TrustDetail}",
                     module.ModulePath, trust.Detail);
                 Invalidate(SessionInvalidationReason.UnexpectedModuleLoaded, module.ModulePath);
+            });
+        Count(outcome, ref _moduleScanIncompleteCycles, ref _moduleIncompleteRun, SessionInvalidationReason.ModuleScanIncomplete);
+    }
+
+    /// <summary>
+    /// Asks the trust policy about everything a scan found: a rejected item is reported, an
+    /// undecided one leaves the cycle incomplete.
+    /// </summary>
+    private static ScanOutcome Judge<T>(IEnumerable<T> items, bool scanIncomplete, Func<T, TrustResult> check, Action<T, TrustResult> reject)
+    {
+        var outcome = scanIncomplete ? ScanOutcome.Incomplete : ScanOutcome.Clean;
+        foreach (var item in items)
+        {
+            var trust = check(item);
+            if (trust.Status is TrustStatus.Rejected)
+            {
+                reject(item, trust);
                 outcome = ScanOutcome.Rejected;
             }
             else if (trust.Status is TrustStatus.Unavailable && outcome is ScanOutcome.Clean)
@@ -222,7 +226,7 @@ public sealed class SessionIntegrityMonitor(
             }
         }
 
-        Count(outcome, ref _moduleScanIncompleteCycles, ref _moduleIncompleteRun, SessionInvalidationReason.ModuleScanIncomplete);
+        return outcome;
     }
 
     /// <summary>
