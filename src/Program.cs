@@ -95,7 +95,7 @@ try
     monitor.StartModuleScan(launch.ProcessId);
     Console.WriteLine(translator.T("GameRunning"));
 
-    var accountId = ulong.Parse(account.SteamId64) - SteamRegistry.SteamId64Base;
+    var accountId = SteamRegistry.AccountId(account.SteamId64);
     var invalidationShown = false;
     while (liveness.IsAlive(launch.ProcessId) && !sessionTask.IsCompleted)
     {

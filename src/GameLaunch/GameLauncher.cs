@@ -54,7 +54,7 @@ public sealed class GameLauncher(
             || trustPolicy.CheckModule(executablePath, installRoot).Status is not TrustStatus.Approved)
             return GameLaunchResult.Failed(GameLaunchFailureReason.ExecutableIdentityMismatch);
 
-        if (SteamRegistry.GetActiveUser() != ulong.Parse(account.SteamId64) - SteamRegistry.SteamId64Base)
+        if (SteamRegistry.GetActiveUser() != SteamRegistry.AccountId(account.SteamId64))
             return GameLaunchResult.Failed(GameLaunchFailureReason.SteamAccountMismatch);
         if (!livenessChecker.Attach(gameProcessId, executablePath))
             return GameLaunchResult.Failed(GameLaunchFailureReason.ExecutableIdentityMismatch);
@@ -63,26 +63,26 @@ public sealed class GameLauncher(
         return GameLaunchResult.Launched(gameProcessId, executablePath);
     }
 
-    private static bool IsRunning(string processName)
-    {
-        var processes = Process.GetProcessesByName(processName);
-        foreach (var process in processes) process.Dispose();
-        return processes.Length > 0;
-    }
+    private static bool IsRunning(string processName) => FirstProcessId(processName) is not null;
 
     private int? WaitForGame()
     {
         var deadline = Stopwatch.StartNew();
         while (deadline.Elapsed < timeout)
         {
-            var processes = Process.GetProcessesByName(GameProcessName);
-            int? processId = processes.Length > 0 ? processes[0].Id : null;
-            foreach (var process in processes) process.Dispose();
-            if (processId is not null) return processId;
+            if (FirstProcessId(GameProcessName) is { } processId) return processId;
             Thread.Sleep(500);
         }
 
         return null;
+    }
+
+    private static int? FirstProcessId(string processName)
+    {
+        var processes = Process.GetProcessesByName(processName);
+        int? processId = processes.Length > 0 ? processes[0].Id : null;
+        foreach (var process in processes) process.Dispose();
+        return processId;
     }
 
     private static long? ParentProcessId(int processId)

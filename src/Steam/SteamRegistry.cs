@@ -8,7 +8,10 @@ namespace L4D2AntiCheat.Client.Steam;
 public static class SteamRegistry
 {
     /// <summary>Offset between a SteamID64 and the 32-bit account id that ActiveUser holds.</summary>
-    public const ulong SteamId64Base = 76561197960265728;
+    private const ulong SteamId64Base = 76561197960265728;
+
+    /// <summary>The account id that ActiveUser holds for the given SteamID64.</summary>
+    public static ulong AccountId(string steamId64) => ulong.Parse(steamId64) - SteamId64Base;
 
     public static string? GetSteamPath()
         => Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) as string;
