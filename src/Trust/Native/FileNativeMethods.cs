@@ -4,8 +4,10 @@ using Microsoft.Win32.SafeHandles;
 namespace L4D2AntiCheat.Client.Trust.Native;
 
 /// <summary>
-/// Layout of BY_HANDLE_FILE_INFORMATION; the three file times are 64-bit FILETIME values.
+/// Layout of BY_HANDLE_FILE_INFORMATION; the three file times are 64-bit FILETIME values,
+/// which are two DWORDs and so aligned to 4 bytes.
 /// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 4)]
 internal struct ByHandleFileInformation
 {
     public uint FileAttributes;

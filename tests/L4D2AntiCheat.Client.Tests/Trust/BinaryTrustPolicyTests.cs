@@ -1,6 +1,8 @@
+using System.Runtime.InteropServices;
 using L4D2AntiCheat.Client.Trust;
 using L4D2AntiCheat.Client.Trust.Contracts;
 using L4D2AntiCheat.Client.Trust.Enums;
+using L4D2AntiCheat.Client.Trust.Native;
 using L4D2AntiCheat.Client.Trust.Results;
 
 namespace L4D2AntiCheat.Client.Tests.Trust;
@@ -27,5 +29,13 @@ public sealed class BinaryTrustPolicyTests
 
         Assert.Equal(expected, result.Status);
         Assert.EndsWith(module, result.Detail);
+    }
+
+    [Fact]
+    public void FileInformation_HasTheNativeLayoutThatFileIdentityCompares()
+    {
+        Assert.Equal(52, Marshal.SizeOf<ByHandleFileInformation>());
+        Assert.Equal(28, (int)Marshal.OffsetOf<ByHandleFileInformation>(nameof(ByHandleFileInformation.Volume)));
+        Assert.Equal(48, (int)Marshal.OffsetOf<ByHandleFileInformation>(nameof(ByHandleFileInformation.IndexLow)));
     }
 }
