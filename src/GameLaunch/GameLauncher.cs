@@ -49,8 +49,7 @@ public sealed class GameLauncher(
         if (ParentProcessId(gameProcessId) != steam.ProcessId) return GameLaunchResult.Failed(GameLaunchFailureReason.ParentProcessMismatch);
 
         var executablePath = Path.Combine(installRoot, "left4dead2.exe");
-        if (ProcessImageIdentity.TryRead(gameProcessId) is not { } image
-            || !string.Equals(Path.GetFullPath(image.Path), Path.GetFullPath(executablePath), StringComparison.OrdinalIgnoreCase)
+        if (!ProcessImageIdentity.Runs(gameProcessId, executablePath)
             || trustPolicy.CheckModule(executablePath, installRoot).Status is not TrustStatus.Approved)
             return GameLaunchResult.Failed(GameLaunchFailureReason.ExecutableIdentityMismatch);
 

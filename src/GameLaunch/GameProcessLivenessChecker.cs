@@ -19,8 +19,7 @@ public sealed class GameProcessLivenessChecker : IGameProcessLivenessChecker, ID
         if (process == IntPtr.Zero) return false;
 
         // With the handle open, the id still names the process that was opened.
-        if (ProcessImageIdentity.TryRead(processId) is not { } identity
-            || !string.Equals(Path.GetFullPath(identity.Path), Path.GetFullPath(executablePath), StringComparison.OrdinalIgnoreCase))
+        if (!ProcessImageIdentity.Runs(processId, executablePath))
         {
             NativeMethods.CloseHandle(process);
             return false;

@@ -7,6 +7,11 @@ namespace L4D2AntiCheat.Client.MemoryScan;
 /// </summary>
 internal static class ProcessImageIdentity
 {
+    /// <summary>Whether the process runs the given executable, compared as Windows compares paths.</summary>
+    public static bool Runs(int processId, string executablePath)
+        => TryRead(processId) is { } identity
+           && string.Equals(Path.GetFullPath(identity.Path), Path.GetFullPath(executablePath), StringComparison.OrdinalIgnoreCase);
+
     public static (string Path, long StartTimeTicks)? TryRead(int processId)
     {
         nint process = NativeMethods.OpenProcess(NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
