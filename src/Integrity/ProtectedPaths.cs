@@ -46,8 +46,9 @@ public static class ProtectedPaths
     public static bool IsAffected(string relativePath, bool includeAncestors)
     {
         var separator = relativePath.IndexOf('/');
-        // A path with no '/' lies at the install root, outside any mod folder.
-        if (separator < 0) return false;
+        // A path with no '/' lies at the install root: outside any mod folder, or, with ancestors
+        // included, a mod folder itself, whose replacement swaps every target inside it.
+        if (separator < 0) return includeAncestors;
 
         // Strips the mod folder name: "left4dead2/models/infected/a.mdl" becomes
         // "models/infected/a.mdl".

@@ -64,7 +64,7 @@ public sealed class ProtectedPathTests : IDisposable
     [InlineData("left4dead2/models/infected2/a.mdl", false, false)]
     [InlineData("left4dead2/models", false, false)]
     [InlineData("left4dead2/models", true, true)]
-    [InlineData("left4dead2", true, false)]
+    [InlineData("left4dead2", true, true)]
     [InlineData("models/infected", true, false)]
     [InlineData("left4dead2/sound/a.wav", true, false)]
     public void IsAffected(string path, bool includeAncestors, bool expected)
