@@ -95,10 +95,10 @@ public sealed class GameProcessProtector : IGameProcessProtector
     {
         // PROCESS_ALL_ACCESS covers every process-specific right plus the standard rights, so
         // SYSTEM and Administrators keep unrestricted access after the DACL is replaced.
-        const uint fullAccess    = ProtectionNativeMethods.PROCESS_ALL_ACCESS;       // 0x001FFFFF = 2097151
+        const uint fullAccess = ProtectionNativeMethods.PROCESS_ALL_ACCESS;
         // This mask excludes the memory-write, VM-operation and create-thread rights, which is
         // what keeps the owner from injecting into the process.
-        const uint restrictedAccess = 0x00121601;                                  // 0x00121601 = 1185281
+        const uint restrictedAccess = 0x00121601;
 
         // D:P  — DACL with SE_DACL_PROTECTED (no inheritance from parent)
         // A;;  — Allow ACE (flags empty, inheritance flags empty)
